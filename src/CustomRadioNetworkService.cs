@@ -6,9 +6,7 @@ using FishNet.Managing;
 using FishNet.Managing.Server;
 using FishNet.Serializing;
 using FishNet.Transporting; // Contains Channel
-using FishNet.Documenting;
 using FishNet.Object;
-using FishNet.Utility.Performance;
 using System;
 using System.IO;
 using System.Collections;
