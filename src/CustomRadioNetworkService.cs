@@ -176,7 +176,7 @@ namespace CustomRadioFramework
                 int bytesRead;
                 while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    UploadProgress = (float)chunkIndex / totalChunks;
+                    UploadProgress = Mathf.Max(0.01f, (float)chunkIndex / totalChunks);
                     
                     // Wait until payload transmission credit is sufficient
                     while (allowance < bytesRead)
@@ -464,9 +464,9 @@ namespace CustomRadioFramework
             }
 
             // Progress is reset only once nothing is in flight, so a bar left from an abandoned
-            // transfer is cleared.
+            // download is cleared. UploadProgress belongs to this game's own upload coroutine, not
+            // to the uploads the server assembles, and that coroutine resets it itself.
             if (activeDownloads.Count == 0) DownloadProgress = 0f;
-            if (activeUploads.Count == 0) UploadProgress = 0f;
         }
 
         /// <summary>
