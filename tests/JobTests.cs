@@ -43,12 +43,17 @@ public class JobTests
     public void Upload_FromAnotherPlayer_ReachesTheHostsQueue_ThenDialogCancels()
     {
         using HostGame game = new HostGame();
-        using ClientGame client = new ClientGame(game.Port, HostGame.Mp3);
+        // Six copies of the test MP3 take several chunks and about half a second at 200 KB/s.
+        string song = Path.Combine(Application.temporaryCachePath, "six-tones.mp3");
+        File.WriteAllBytes(song, Enumerable.Repeat(File.ReadAllBytes(HostGame.Mp3), 6).SelectMany(b => b).ToArray());
+        using ClientGame client = new ClientGame(game.Port, song);
         game.Until(() => InstanceFinder.ServerManager.Clients.Count == 2);
         client.Send("key Y");
         client.Send("click 180 67");
+        game.Until(() => client.Screen().Contains("\"Uploading... "));
+        Assert.All(Enumerable.Range(0, 4), i => Assert.Contains("\"Uploading... ", client.Screen()));
         game.Until(() => game.Network.GetModerationQueue().Count == 1);
-        Assert.Equal(File.ReadAllBytes(HostGame.Mp3), File.ReadAllBytes(game.Network.GetModerationQueue()[0].Path));
+        Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(game.Network.GetModerationQueue()[0].Path));
 
         client.Send("click 180 67");
         game.Frames(30);
