@@ -40,7 +40,7 @@ namespace FishNet.Transporting
 {
     public enum Channel : byte { Reliable, Unreliable }
     public enum RemoteConnectionState { Stopped, Started }
-    public struct RemoteConnectionStateArgs { public RemoteConnectionState ConnectionState; public int ConnectionId; }
+    public struct RemoteConnectionStateArgs { public RemoteConnectionState ConnectionState; }
 }
 
 namespace FishNet.Object
@@ -282,14 +282,14 @@ namespace FishNet.Managing.Server
         {
             Clients[conn.ClientId] = conn;
             Debug.Log("[FishNet] Client " + conn.ClientId + " connected.");
-            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Started, ConnectionId = conn.ClientId });
+            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Started });
         }
 
         private void RemoveClient(NetworkConnection conn)
         {
             if (!Clients.Remove(conn.ClientId)) return;
             Debug.Log("[FishNet] Client " + conn.ClientId + " disconnected.");
-            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Stopped, ConnectionId = conn.ClientId });
+            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs { ConnectionState = RemoteConnectionState.Stopped });
         }
 
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast
