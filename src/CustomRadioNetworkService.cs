@@ -31,6 +31,7 @@ namespace CustomRadioFramework
         private Plugin plugin;
         private CustomRadioAudioController audio;
         private bool isRegistered;
+        private Action<NetworkConnection, RemoteConnectionStateArgs> onRemoteConnectionState;
 
         // Active networking dictionaries
         private Dictionary<int, DownloadContext> activeDownloads = new Dictionary<int, DownloadContext>();
@@ -87,7 +88,7 @@ namespace CustomRadioFramework
             InstanceFinder.ServerManager.RegisterBroadcast<RadioControlMsg>(OnServerReceiveControl, true);
             InstanceFinder.ServerManager.RegisterBroadcast<RadioVolumeMsg>(OnServerReceiveVolume, true);
             
-            InstanceFinder.ServerManager.OnRemoteConnectionState += (conn, args) => 
+            onRemoteConnectionState = (conn, args) => 
             {
                 // Every new connection triggers a broadcast of the full moderator list, so a late
                 // joiner learns its role. A disconnect clears that id, so a reused id does not
@@ -95,6 +96,7 @@ namespace CustomRadioFramework
                 if (args.ConnectionState == FishNet.Transporting.RemoteConnectionState.Started) BroadcastRoles();
                 else if (args.ConnectionState == FishNet.Transporting.RemoteConnectionState.Stopped) ToggleModerator(conn.ClientId, false);
             };
+            InstanceFinder.ServerManager.OnRemoteConnectionState += onRemoteConnectionState;
 
             isRegistered = true;
         }
@@ -115,7 +117,9 @@ namespace CustomRadioFramework
                 InstanceFinder.ServerManager.UnregisterBroadcast<RadioUploadChunkMsg>(OnServerReceiveUploadChunk);
                 InstanceFinder.ServerManager.UnregisterBroadcast<RadioControlMsg>(OnServerReceiveControl);
                 InstanceFinder.ServerManager.UnregisterBroadcast<RadioVolumeMsg>(OnServerReceiveVolume);
+                InstanceFinder.ServerManager.OnRemoteConnectionState -= onRemoteConnectionState;
             }
+            isRegistered = false;
         }
 
         public void ToggleModerator(int clientId, bool state)
@@ -238,6 +242,7 @@ namespace CustomRadioFramework
                 ctx = new DownloadContext { TempPath = asyncTempPath, Stream = new FileStream(asyncTempPath, FileMode.Create, FileAccess.Write, FileShare.None), ExpectedChunks = msg.totalChunks, ReceivedChunks = new HashSet<int>(), LastActivityTime = Time.realtimeSinceStartup };
                 activeUploads[safeTrackId] = ctx;
             }
+            if (msg.chunkIndex >= ctx.ExpectedChunks) return;
 
             // Chunks are placed by index rather than arrival order, so a chunk received twice
             // overwrites the same bytes and the file stays byte-identical to the sender's; chunk 3
@@ -251,7 +256,7 @@ namespace CustomRadioFramework
 
             // The upload finishes only when every index from 0 to ExpectedChunks - 1 has arrived,
             // because indices outside that range are rejected above. ExpectedChunks is taken from
-            // the first chunk seen for the track.
+            // the first chunk seen for the track, so a later chunk's own totalChunks cannot widen it.
             if (ctx.ReceivedChunks.Count >= ctx.ExpectedChunks)
             {
                 // The stream is disposed before the path is queued or deleted, so the file is
@@ -347,6 +352,7 @@ namespace CustomRadioFramework
                 ctx = new DownloadContext { TempPath = path, Stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None), ExpectedChunks = msg.totalChunks, ReceivedChunks = new HashSet<int>(), LastActivityTime = Time.realtimeSinceStartup };
                 activeDownloads[safeTrackId] = ctx;
             }
+            if (msg.chunkIndex >= ctx.ExpectedChunks) return;
 
             ctx.Stream.Seek(msg.chunkIndex * (long)CHUNK_SIZE, SeekOrigin.Begin);
             ctx.Stream.Write(msg.data, 0, msg.data.Length);

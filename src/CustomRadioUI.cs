@@ -132,8 +132,8 @@ namespace CustomRadioFramework
         }
 
         /// <summary>
-        /// Tries to read a display name by reflection from the player's first object; falls back to
-        /// "Player #id" and caches whichever result it reaches.
+        /// Tries to read a display name by reflection from the player's first object and caches a
+        /// name it finds; falls back to "Player #id" uncached, so a name that syncs later is shown.
         /// </summary>
         private string GetPlayerName(NetworkConnection conn)
         {
@@ -188,7 +188,7 @@ namespace CustomRadioFramework
                     if (fallbackName != string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId)) break;
                 }
             }
-            _nameCache[conn.ClientId] = fallbackName;
+            if (fallbackName != string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId)) _nameCache[conn.ClientId] = fallbackName;
             return fallbackName;
         }
 

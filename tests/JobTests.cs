@@ -15,10 +15,16 @@ public class JobTests
         InstanceFinder.ClientManager.Broadcast(new RadioVolumeMsg { volume = 0.3f });
         game.Until(() => game.Audio.CurrentVolume == 0.3f);
 
+        // After the handlers are removed, the next frame registers them again.
+        game.Network.UnregisterCallbacks();
+        game.Frames(1);
+        InstanceFinder.ClientManager.Broadcast(new RadioVolumeMsg { volume = 0.5f });
+        game.Until(() => game.Audio.CurrentVolume == 0.5f);
+
         Object.Destroy(game.Plugin.gameObject);
         InstanceFinder.ClientManager.Broadcast(new RadioVolumeMsg { volume = 0.9f });
         game.Frames(5);
-        Assert.Equal(0.3f, game.Audio.CurrentVolume);
+        Assert.Equal(0.5f, game.Audio.CurrentVolume);
     }
 
     [Fact]
