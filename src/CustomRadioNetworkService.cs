@@ -156,7 +156,7 @@ namespace CustomRadioFramework
         {
             if (InstanceFinder.ClientManager == null) yield break;
             FileInfo fileInfo = new FileInfo(path);
-            if (fileInfo.Length > 15728640) yield break; // 15 MB FileSize Hard Limit
+            if (fileInfo.Length > MAX_FILE_SIZE) yield break; // 15 MB hard limit
             
             // Track ids are random, in the range 1000 to 999998.
             int trackId = UnityEngine.Random.Range(1000, 999999);
