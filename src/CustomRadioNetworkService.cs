@@ -238,8 +238,8 @@ namespace CustomRadioFramework
                 // At most five uploads are assembled at once. Any chunk for a new track beyond
                 // that is dropped silently, with no reply to the sender.
                 if (activeUploads.Count >= 5) return;
-                string asyncTempPath = System.IO.Path.Combine(Application.temporaryCachePath, $"moderation_{safeTrackId}.mp3");
-                ctx = new DownloadContext { TempPath = asyncTempPath, Stream = new FileStream(asyncTempPath, FileMode.Create, FileAccess.Write, FileShare.None), ExpectedChunks = msg.totalChunks, ReceivedChunks = new HashSet<int>(), LastActivityTime = Time.realtimeSinceStartup };
+                string tempPath = System.IO.Path.Combine(Application.temporaryCachePath, $"moderation_{safeTrackId}.mp3");
+                ctx = new DownloadContext { TempPath = tempPath, Stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None), ExpectedChunks = msg.totalChunks, ReceivedChunks = new HashSet<int>(), LastActivityTime = Time.realtimeSinceStartup };
                 activeUploads[safeTrackId] = ctx;
             }
             if (msg.chunkIndex >= ctx.ExpectedChunks) return;

@@ -255,10 +255,10 @@ namespace CustomRadioFramework
                 string pp = audio.IsPaused ? "Play" : "Pause";
                 if (GUI.Button(new Rect(155, 130, 50, 25), pp, btnStyle) && canControl)
                 {
-                    bool flag = !audio.IsPaused;
-                    audio.ApplyControlState(flag, audio.Source.time);
+                    bool paused = !audio.IsPaused;
+                    audio.ApplyControlState(paused, audio.Source.time);
                     Plugin.LocalIgnoreNetworkTime = Time.realtimeSinceStartup;
-                    network.SendControl(flag, audio.Source.time);
+                    network.SendControl(paused, audio.Source.time);
                 }
                 if (GUI.Button(new Rect(215, 130, 45, 25), ">>", btnStyle) && canControl)
                 {
@@ -333,10 +333,10 @@ namespace CustomRadioFramework
 
                         // The preview volume set by the host is passed along on approval; 0.5 is
                         // used when no preview source exists.
-                        float gVol = audio.PreviewSource != null ? audio.PreviewSource.volume : 0.5f;
+                        float initialVolume = audio.PreviewSource != null ? audio.PreviewSource.volume : 0.5f;
                         // Stops the preview before approving or denying, so it does not keep
                         // playing over the shared track.
-                        if (GUI.Button(new Rect(555, y, 40, 25), "OK", btnStyle)) { audio.StopPreview(); network.ApproveTrack(track, gVol); }
+                        if (GUI.Button(new Rect(555, y, 40, 25), "OK", btnStyle)) { audio.StopPreview(); network.ApproveTrack(track, initialVolume); }
                         if (GUI.Button(new Rect(605, y, 40, 25), "Del", btnStyle)) { audio.StopPreview(); network.DenyTrack(track); }
                         y += 35;
                     }
