@@ -140,7 +140,8 @@ namespace CustomRadioFramework
             if (_nameCache.TryGetValue(conn.ClientId, out string cachedName))
                 return cachedName;
 
-            string fallbackName = string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId);
+            string unnamed = string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId);
+            string fallbackName = unnamed;
             if (conn.FirstObject != null)
             {
                 // Collects behaviours on the object and all of its children.
@@ -185,10 +186,10 @@ namespace CustomRadioFramework
                     }
                     // Stops scanning behaviours once any name was found, detected by the result no
                     // longer matching the fallback text.
-                    if (fallbackName != string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId)) break;
+                    if (fallbackName != unnamed) break;
                 }
             }
-            if (fallbackName != string.Format("{0} #{1}", T("Игрок", "Player"), conn.ClientId)) _nameCache[conn.ClientId] = fallbackName;
+            if (fallbackName != unnamed) _nameCache[conn.ClientId] = fallbackName;
             return fallbackName;
         }
 
